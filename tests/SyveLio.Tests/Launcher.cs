@@ -36,21 +36,21 @@ internal static class Launcher
         var ended = launcher.WaitForExit(60000);
         if (!ended) launcher.Kill(true);
         var answered = answer == null || answer.WaitForExit(5000) && answer.ExitCode == 0;
-        if (!answer?.HasExited ?? false) answer.Kill();
+        if (answer is { HasExited: false }) answer.Kill();
         Assert.True(ended, "SyveLio.exe did not end");
         Assert.True(answered, "no window titled " + window);
         return (launcher.ExitCode, output.Result, error.Result);
     }
 
-    // Sends a request to a relay port and reads until the relay closes the connection.
-    public static string Raw(int port, string request)
+    // Sends a request to the login relay and reads until the relay closes the connection.
+    public static string Raw(string request)
     {
-        using var client = new TcpClient("127.0.0.1", port) { ReceiveTimeout = 30000 };
+        using var client = new TcpClient("127.0.0.1", 28680) { ReceiveTimeout = 30000 };
         client.GetStream().Write(Encoding.UTF8.GetBytes(request));
         return new StreamReader(client.GetStream()).ReadToEnd();
     }
 
-    public static string Login(string body) => Raw(28680, "POST / HTTP/1.1\r\nContent-Length: " + Encoding.UTF8.GetByteCount(body) + "\r\n\r\n" + body);
+    public static string Login(string body) => Raw("POST / HTTP/1.1\r\nContent-Length: " + Encoding.UTF8.GetByteCount(body) + "\r\n\r\n" + body);
 }
 
 // --relay-only on a terminal, as a user starts it, so that Ctrl+C (the terminal's ^C) reaches it.

@@ -91,10 +91,10 @@ public class RelayTests
         using var relay = new Relay();
         using (var game = new TcpClient("127.0.0.1", 22785) { ReceiveTimeout = 30000 })
             Assert.Equal(0, game.GetStream().Read(new byte[64]));
-        Assert.StartsWith("HTTP/1.1 403 ", Launcher.Raw(28680, "GET / HTTP/1.1\r\nOrigin: http://page.example\r\n\r\n"));
-        Assert.StartsWith("HTTP/1.1 404 ", Launcher.Raw(28680, "GET /x HTTP/1.1\r\n\r\n"));
-        Assert.StartsWith("HTTP/1.1 400 ", Launcher.Raw(28680, "POST / HTTP/1.1\r\n\r\n"));
-        Assert.StartsWith("HTTP/1.1 400 ", Launcher.Raw(28680, "POST / HTTP/1.1\r\nContent-Length: 8193\r\n\r\n"));
+        Assert.StartsWith("HTTP/1.1 403 ", Launcher.Raw("GET / HTTP/1.1\r\nOrigin: http://page.example\r\n\r\n"));
+        Assert.StartsWith("HTTP/1.1 404 ", Launcher.Raw("GET /x HTTP/1.1\r\n\r\n"));
+        Assert.StartsWith("HTTP/1.1 400 ", Launcher.Raw("POST / HTTP/1.1\r\n\r\n"));
+        Assert.StartsWith("HTTP/1.1 400 ", Launcher.Raw("POST / HTTP/1.1\r\nContent-Length: 8193\r\n\r\n"));
         Assert.Contains("\r\n\r\n{\"errorCode\":3,", Launcher.Login("not json"));
     }
 
