@@ -33,7 +33,7 @@ internal static class Launcher
         using var answer = window == null ? null : Process.Start("xdotool", new[] { "search", "--sync", "--name", window, "sleep", "1", "key", "--window", "%1", "Return" });
         var output = launcher.StandardOutput.ReadToEndAsync(); var error = launcher.StandardError.ReadToEndAsync();
         launcher.StandardInput.Write(input); launcher.StandardInput.Close();
-        var ended = launcher.WaitForExit(60000);
+        var ended = launcher.WaitForExit(120000);
         if (!ended) launcher.Kill(true);
         var answered = answer == null || answer.WaitForExit(5000) && answer.ExitCode == 0;
         if (answer is { HasExited: false }) answer.Kill();
@@ -53,10 +53,11 @@ internal static class Launcher
     public static string Login(string body) => Raw("POST / HTTP/1.1\r\nContent-Length: " + Encoding.UTF8.GetByteCount(body) + "\r\n\r\n" + body);
 }
 
-// --relay-only on a terminal, as a user starts it, so that Ctrl+C (the terminal's ^C) reaches it.
+// --relay-only on a terminal, as a user starts it, so that Ctrl+C (the terminal's ^C) reaches it;
+// exec leaves no shell between the terminal and Mono to be ended by ^C instead.
 internal sealed class Relay : IDisposable
 {
-    private readonly Process script = Launcher.Start(Launcher.Output, "script", "-qec \"mono SyveLio.exe --relay-only\" /dev/null");
+    private readonly Process script = Launcher.Start(Launcher.Output, "script", "-qec \"exec mono SyveLio.exe --relay-only\" /dev/null");
 
     // Once listening, Mono asks the terminal for its cursor (ESC[6n) and reads the answer before it
     // takes Ctrl+C: answered here as a terminal does.
@@ -67,10 +68,11 @@ internal sealed class Relay : IDisposable
         script.StandardInput.Write("\x1b[1;1R");
     }
 
+    // At its exit Mono at times waits for an idle thread-pool worker to time out, up to a minute.
     public int CtrlC()
     {
         script.StandardInput.Write("\x03"); script.StandardInput.Flush();
-        return script.WaitForExit(10000) ? script.ExitCode : -1;
+        return script.WaitForExit(90000) ? script.ExitCode : -1;
     }
 
     public void Dispose()
