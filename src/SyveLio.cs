@@ -128,11 +128,16 @@ internal class SyveLio
                 {
                     var request = (HttpWebRequest)WebRequest.Create(Server + "/client/login");
                 request.UserAgent = "SyveLio-Launcher/1.0"; request.Method = "POST"; request.ContentType = "application/json"; request.Timeout = 20000; request.ReadWriteTimeout = 20000; request.AllowAutoRedirect = false; request.ContentLength = body.Length;
-                    using (var upstream = await request.GetRequestStreamAsync()) await upstream.WriteAsync(body, 0, body.Length);
                     string raw;
-                    using (var upstreamResponse = (HttpWebResponse)await request.GetResponseAsync())
-                    using (var reader = new StreamReader(upstreamResponse.GetResponseStream()))
-                        raw = await reader.ReadToEndAsync();
+                    // Timeout does not bind the asynchronous calls below, so the request is aborted once
+                    // it runs out; a portal that never answers cannot hold the login forever.
+                    using (var timeout = new CancellationTokenSource(request.Timeout)) using (timeout.Token.Register(request.Abort))
+                    {
+                        using (var upstream = await request.GetRequestStreamAsync()) await upstream.WriteAsync(body, 0, body.Length);
+                        using (var upstreamResponse = (HttpWebResponse)await request.GetResponseAsync())
+                        using (var reader = new StreamReader(upstreamResponse.GetResponseStream()))
+                            raw = await reader.ReadToEndAsync();
+                    }
                     var decoded = (Dictionary<string, object>)Json.DeserializeObject(raw);
                     // The transport ticket is kept for the game relays and stripped so the client
                     // receives the login reply without it.
