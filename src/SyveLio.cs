@@ -134,7 +134,7 @@ internal class SyveLio
                     using (var timeout = new CancellationTokenSource(request.Timeout)) using (timeout.Token.Register(request.Abort))
                     {
                         using (var upstream = await request.GetRequestStreamAsync()) await upstream.WriteAsync(body, 0, body.Length);
-                        using (var upstreamResponse = (HttpWebResponse)await request.GetResponseAsync())
+                        using (var upstreamResponse = await request.GetResponseAsync())
                         using (var reader = new StreamReader(upstreamResponse.GetResponseStream()))
                             raw = await reader.ReadToEndAsync();
                     }
